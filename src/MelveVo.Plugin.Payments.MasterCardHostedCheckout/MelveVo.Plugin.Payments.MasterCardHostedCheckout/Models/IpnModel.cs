@@ -1,0 +1,7 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Models;
+
+public record IpnModel : BaseNopModel
+{
+}
