@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Routing;
 using Nop.Web.Framework.Mvc.Routing;
-using Nop.Web.Infrastructure;
 
 namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 {

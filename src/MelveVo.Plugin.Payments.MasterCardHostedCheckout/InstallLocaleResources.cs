@@ -37,7 +37,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
             {
                 var resourcesFiles = new Dictionary<string, List<LanguageResourceModel>>(StringComparer.OrdinalIgnoreCase);
 
-                foreach (var filePath in fileProvider.EnumerateFiles(fileProvider.MapPath(basePath), "languageresources*.xml", true))
+                foreach (var filePath in fileProvider.EnumerateFiles(fileProvider.MapPath(basePath), $"{PluginLog.SystemName2All}*.xml", true))
                 {
                     var fileName = Path.GetFileName(filePath);
                     if (fileName.StartsWith(PluginLog.SystemName2All, StringComparison.InvariantCultureIgnoreCase) && fileName.Length >= 19)

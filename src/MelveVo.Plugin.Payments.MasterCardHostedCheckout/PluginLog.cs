@@ -15,5 +15,18 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
         public static string Folder => "MelveVo.Plugin.Payments.MasterCardHostedCheckout";
 
         public static DateTime NopCommerceReleaseDate => new(2022, 12, 20);
+
+        public static string Error => "Error: {0}";
+
+        public static string CheckoutCompletedRoute => "CheckoutCompleted";
+
+        //campos de la respuesta RETRIEVE_TRANSACTION
+        public static string TotalAmount => "transaction.amount";
+
+        public static string TransactionOrderId => "transaction.id";
+
+        public static string ResultIndicator => "result";
+
+        public static string WalletProvider => "order.walletProvider";
     }
 }

@@ -23,7 +23,6 @@ using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Shipping;
-using Nop.Services.Tax;
 using Nop.Web.Framework.Controllers;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
@@ -330,7 +329,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 orderTotal,
                 orderTaxTotal,
                 order.OrderGuid.ToString(),
-                Url.RouteUrl(PluginLog.CancelCallbackHandlerRoute, new { orderId = order.Id }, _webHelper.GetCurrentRequestProtocol()),
+                Url.RouteUrl(MasterCardHostedCheckoutDefaults.CancelCallbackHandlerRoute, new { orderId = order.Id }, _webHelper.GetCurrentRequestProtocol()),
                 Url.RouteUrl(MasterCardHostedCheckoutDefaults.CompletedCallbackHandlerRoute, new { uniqueSEOCode = (await _workContext.GetWorkingLanguageAsync()).UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()));
             var response = await MasterCardHostedCheckoutHelper.ExecuteMethodAsync(request, _showDebugInfo);
             

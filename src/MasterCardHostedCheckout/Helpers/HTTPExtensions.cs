@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions
 {
     public static class HTTPExtensions
     {
-        public static async Task<string> DebugHTTPRequestAsync(HttpRequest request, string action)
+        public static async Task<string> DebugHTTPRequestAsync(this HttpRequest request, string action)
         {
             StringBuilder sb = new StringBuilder();
 

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Models;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Domain;
 
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Mvc;
@@ -150,17 +151,17 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
         Address? shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
 
         var merchantRequest = await MasterCardHostedCheckoutHelper.CreateMasterCardRequestAsync(
-            settings: settingsForRequest,
+            masterCardHostedCheckoutSettings: settingsForRequest,
             billingAddress: billingAddress,
             shippingAddress: shippingAddress,
             store: currentStore,
             customer: customer,
             currency: cartCurrency,
-            orderTotalAmount: orderTotal.Value,
-            orderTotalTaxAmount: shoppingCartTax,
-            orderFriendlyUniqueId: Guid.NewGuid().ToString(),
-            urlCancelCallback: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CancelCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()),
-            urlCompletedCallback: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CompletedCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()));
+            orderTotal: orderTotal.Value,
+            orderTaxTotal: shoppingCartTax,
+            guid: Guid.NewGuid().ToString(),
+            cancelUrl: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CancelCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()),
+            returnUrl: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CompletedCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()));
         
         //clean old settings
         settingsForRequest = null;

@@ -8,6 +8,41 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
     public static class MasterCardHostedCheckoutDefaults
     {
         /// <summary>
+        /// Payment info view component name
+        /// </summary>
+        public const string PaymentViewComponent = "MasterCardHostedCheckoutPayment";
+
+        /// <summary>
+        /// Plugin folder name, under which its views lie
+        /// </summary>
+        public static string SystemName => "Payments.MasterCardHostedCheckout";
+
+        /// <summary>
+        /// Path of the plugin views
+        /// </summary>
+        public static string ViewsPath => $"~/Plugins/{SystemName}/Views/";
+
+        /// <summary>
+        /// Settings controller name
+        /// </summary>
+        public static string ControllerName => "MasterCardHostedCheckoutSettings";
+
+        /// <summary>
+        /// Plugin name, as the log shows it
+        /// </summary>
+        public static string PluginName => "MasterCard Hosted Checkout";
+
+        /// <summary>
+        /// Sandbox API endpoint
+        /// </summary>
+        public static string ApiEndpoint => "https://test-gateway.mastercard.com/api/nvp/version/73";
+
+        /// <summary>
+        /// Error text when the gateway gives no response
+        /// </summary>
+        public static string NoResponseFromServer => "No response from server";
+
+        /// <summary>
         /// Site Payment Completed Callback Handler Route
         /// </summary>
         public static string CompletedCallbackHandlerRoute => "Plugins/MasterCardHostedCheckout/CompletedCallbackHandler";

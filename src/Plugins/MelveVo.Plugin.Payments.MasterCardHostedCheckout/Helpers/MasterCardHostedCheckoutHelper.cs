@@ -5,7 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Logger;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -22,6 +22,15 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
     /// </summary>
     public class MasterCardHostedCheckoutHelper
     {
+        /// <summary>
+        /// NVP field and operation names the processor sends
+        /// </summary>
+        public static string Apiparam_Operation => "apiOperation";
+        public static string Apiparam_Reference => "order.id";
+        public static string Apicmd_Pay => "CAPTURE";
+        public static string Apicmd_Refund => "REFUND";
+        public static string Apicmd_Void => "VOID";
+
         /// <summary>
         /// Create new MasterCardRequest object
         /// </summary>
@@ -54,7 +63,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
             var requestArray = new NameValueCollection
             {
                 { "apiOperation", "CREATE_CHECKOUT_SESSION" },
-                { "interaction.operation", masterCardHostedCheckoutSettings.TransactMode == TransactMode.Authorized ? "AUTHORIZE" : "PURCHASE" },
+                { "interaction.operation", masterCardHostedCheckoutSettings.TransactMode == TransactMode.Authorize ? "AUTHORIZE" : "PURCHASE" },
                 { "interaction.merchant.name", "Sample Merchant" },
                 { "interaction.merchant.logo", "Sample Merchant"},
                 { "interaction.cancelUrl", cancelUrl },
@@ -89,7 +98,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
             requestArray.Add("order.reference", guid);
 
             // should substitute order guid
-            requestArray.Add("order.reference", guid);
+            requestArray.Add("order.id", guid);
 
             // should substitute merchantOrderReference
             requestArray.Add("transaction.reference", guid);
@@ -187,10 +196,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
 
             #endregion
 
-            string urlEndpoint = masterCardRequest.ApiEndpoint + "version/" + MasterCardHostedCheckoutDefaults.Version;
+            string urlEndpoint = masterCardRequest.ApiEndpoint;
             if (masterCardRequest.UseSandbox)
             {
-                urlEndpoint = MasterCardHostedCheckoutDefaults.ApiEndpoint + "version/" + MasterCardHostedCheckoutDefaults.Version;
+                urlEndpoint = MasterCardHostedCheckoutDefaults.ApiEndpoint;
             }
             result.UrlEndpoint = urlEndpoint;
 
