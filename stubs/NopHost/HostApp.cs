@@ -120,6 +120,8 @@ public static class HostApp
 
         var app = builder.Build();
         EngineContext.Current.ServiceProvider = app.Services;
+        app.UseExceptionHandler(error => error.Run(context => context.Response.WriteAsync(
+            context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerFeature>()?.Error.Message ?? "")));
         app.UseSession();
 
         foreach (var routeProvider in plugins.SelectMany(p => p.assembly.GetTypes())
