@@ -171,6 +171,11 @@ public class AdminTests
         Assert.Equal("MasterCardHostedCheckout_Diagnostic.log", response.Content.Headers.ContentDisposition.FileName);
         Assert.Contains("apiOperation=CREATE_CHECKOUT_SESSION", log);
         Assert.Contains("apiPassword=*****", log);
+        Assert.Contains("&order.amount=1376.10&order.currency=USD", log);
+        Assert.Contains("&tax.amount.1=125.10", log);
+        Assert.Contains("&interaction.merchant.address.line1=1 Main Street, New York", log);
+        Assert.Contains("&billing.address.city=New York&billing.address.country=USA", log);
+        Assert.Contains("&shipping.address.city=Brooklyn", log);
         Assert.DoesNotContain(HostFixture.Password, log);
         Assert.Contains("successIndicator", log);
         Assert.Contains("CancelCallbackHandler", log);
