@@ -152,12 +152,17 @@ namespace MasterCardGateway
                         : order.Total("CAPTURE") + order.Total("PAYMENT") - order.Total("REFUND");
                     if (amount > available)
                         throw new GatewayError("INVALID_REQUEST", $"Amount {Money(amount)} exceeds {Money(available)} available");
-                    AddTransaction(order, operation, amount, operation == "CAPTURE" ? Required(request, "transaction.id") : request.TryGetValue("transaction.id", out var refundId) ? refundId : Required(request, "transaction.targetTransactionId"), null, answer);
+                    //the plugin's refund names its new transaction in transaction.targetTransactionId
+                    var transactionId = operation == "REFUND" && !request.ContainsKey("transaction.id")
+                        ? Required(request, "transaction.targetTransactionId")
+                        : Required(request, "transaction.id");
+                    AddTransaction(order, operation, amount, transactionId, null, answer);
                     return;
                 case "VOID":
                     order = FindOrder(Required(request, "order.id"));
-                    var target = order.Transactions.FirstOrDefault(t => t.Id == Required(request, "transaction.targetTransactionId") && !t.Voided)
-                        ?? throw new GatewayError("INVALID_REQUEST", $"Transaction {request["transaction.targetTransactionId"]} not found");
+                    var targetId = Required(request, "transaction.targetTransactionId");
+                    var target = order.Transactions.FirstOrDefault(t => t.Id == targetId && !t.Voided)
+                        ?? throw new GatewayError("INVALID_REQUEST", $"Transaction {targetId} not found");
                     if (target.Type != "AUTHORIZATION" || order.Total("CAPTURE") > 0)
                         throw new GatewayError("INVALID_REQUEST", $"Transaction {target.Id} can not be voided");
                     target.Voided = true;

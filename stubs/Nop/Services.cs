@@ -563,14 +563,15 @@ namespace Nop.Services.Orders
             GetShoppingCartTotalAsync(IList<ShoppingCartItem> cart, bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true)
         {
             var fee = usePaymentMethodAdditionalFee ? await PaymentFeeAsync(cart) : 0;
-            var (tax, _) = await GetTaxTotalAsync(cart, usePaymentMethodAdditionalFee);
-            return (SubTotal(cart) + fee + tax, 0, 0, 0, 0, fee);
+            var subTotal = SubTotal(cart);
+            return (subTotal + fee + Tax(subTotal, fee), 0, 0, 0, 0, fee);
         }
+
+        private decimal Tax(decimal subTotal, decimal fee) => Math.Round((subTotal + fee) * _taxRate, 2);
 
         public async Task<(decimal taxTotal, SortedDictionary<decimal, decimal> taxRates)> GetTaxTotalAsync(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee = true)
         {
-            var fee = usePaymentMethodAdditionalFee ? await PaymentFeeAsync(cart) : 0;
-            var tax = Math.Round((SubTotal(cart) + fee) * _taxRate, 2);
+            var tax = Tax(SubTotal(cart), usePaymentMethodAdditionalFee ? await PaymentFeeAsync(cart) : 0);
             return (tax, new SortedDictionary<decimal, decimal> { [_taxRate * 100] = tax });
         }
 

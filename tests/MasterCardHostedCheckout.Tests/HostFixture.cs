@@ -86,8 +86,9 @@ public class HostFixture : IAsyncLifetime
         var cart = Service<IRepository<ShoppingCartItem>>();
         foreach (var item in cart.Table.ToList())
             await cart.DeleteAsync(item);
-        await NopHost.HostApp.AddToCartAsync(Host.Services.CreateScope().ServiceProvider, customer.Id, 1, 1, 1);
-        await NopHost.HostApp.AddToCartAsync(Host.Services.CreateScope().ServiceProvider, customer.Id, 1, 2, 2);
+        var services = Host.Services.CreateScope().ServiceProvider;
+        await NopHost.HostApp.AddToCartAsync(services, customer.Id, 1, 1, 1);
+        await NopHost.HostApp.AddToCartAsync(services, customer.Id, 1, 2, 2);
         await Post("/Checkout/PaymentMethod", ("paymentMethod", PluginLog.SystemName));
         File.Delete(LogPath);
     }
