@@ -31,6 +31,7 @@ public class CheckoutTests
     [Fact]
     public async Task PaymentInfoOpensACheckoutSessionForTheCartTotal()
     {
+        await _host.ResetAsync(s => { s.showDebugInfo = true; s.MerchantName = "Chez Anna"; });
         var page = await _host.Text("/Checkout/PaymentInfo");
         var session = HostFixture.Session(page);
 
@@ -41,6 +42,7 @@ public class CheckoutTests
         Assert.Equal(session, await CustomerAttributeAsync(MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SESSIONID));
         Assert.NotEmpty(await CustomerAttributeAsync(MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SUCCESSINDICATOR));
         Assert.Contains("Order", await (await _host.Gateway.GetAsync($"/checkout/pay/{session}")).Content.ReadAsStringAsync());
+        Assert.Contains("&interaction.merchant.name=Chez Anna&", File.ReadAllText(_host.LogPath));
     }
 
     [Fact]

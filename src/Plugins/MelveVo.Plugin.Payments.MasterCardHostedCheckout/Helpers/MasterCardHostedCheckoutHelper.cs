@@ -64,7 +64,6 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
             {
                 { "apiOperation", "CREATE_CHECKOUT_SESSION" },
                 { "interaction.operation", masterCardHostedCheckoutSettings.TransactMode == TransactMode.Authorize ? "AUTHORIZE" : "PURCHASE" },
-                { "interaction.merchant.name", "Sample Merchant" },
                 { "interaction.merchant.logo", "Sample Merchant"},
                 { "interaction.cancelUrl", cancelUrl },
                 { "interaction.returnUrl", returnUrl },
