@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 
             _systemName = PluginLog.SystemName;
 
-            _systemName.Replace("-", "");
+            _systemName = _systemName.Replace("-", "");
 
             if (_systemName.Length == 0)
             {

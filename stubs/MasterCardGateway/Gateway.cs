@@ -152,11 +152,11 @@ namespace MasterCardGateway
                         : order.Total("CAPTURE") + order.Total("PAYMENT") - order.Total("REFUND");
                     if (amount > available)
                         throw new GatewayError("INVALID_REQUEST", $"Amount {Money(amount)} exceeds {Money(available)} available");
-                    //the plugin's refund names its new transaction in transaction.targetTransactionId
-                    var transactionId = operation == "REFUND" && !request.ContainsKey("transaction.id")
-                        ? Required(request, "transaction.targetTransactionId")
-                        : Required(request, "transaction.id");
-                    AddTransaction(order, operation, amount, transactionId, null, answer);
+                    //a refund may name the capture or payment it refunds
+                    request.TryGetValue("transaction.targetTransactionId", out var refunded);
+                    if (refunded != null && !order.Transactions.Any(t => t.Id == refunded && t.Type is "CAPTURE" or "PAYMENT"))
+                        throw new GatewayError("INVALID_REQUEST", $"Transaction {refunded} not found");
+                    AddTransaction(order, operation, amount, Required(request, "transaction.id"), refunded, answer);
                     return;
                 case "VOID":
                     order = FindOrder(Required(request, "order.id"));
@@ -209,7 +209,7 @@ namespace MasterCardGateway
             {
                 var form = await context.Request.ReadFormAsync();
                 var answer = gateway.Execute(form.ToDictionary(f => f.Key, f => f.Value.ToString()));
-                return Results.Text(string.Join("&", answer.Select(a => a.Key + "=" + a.Value.Replace("&", "").Replace("=", ""))));
+                return Results.Text(string.Join("&", answer.Select(a => a.Key + "=" + WebUtility.UrlEncode(a.Value))));
             });
 
             app.MapGet("/checkout/version/{version}/checkout.js", (HttpContext context) =>

@@ -173,8 +173,8 @@ public class AdminTests
         Assert.Contains("apiPassword=*****", log);
         Assert.Contains("&order.amount=1376.10&order.currency=USD", log);
         Assert.Contains("&tax.amount.1=125.10", log);
-        Assert.Contains("&interaction.merchant.address.line1=1 Main Street, New York", log);
-        Assert.Contains("&billing.address.city=New York&billing.address.country=USA", log);
+        Assert.Contains("&interaction.merchant.address.line1=1+Main+Street%2C+New+York", log);
+        Assert.Contains("&billing.address.city=New+York&billing.address.country=USA", log);
         Assert.Contains("&shipping.address.city=Brooklyn", log);
         Assert.DoesNotContain(HostFixture.Password, log);
         Assert.Contains("successIndicator", log);

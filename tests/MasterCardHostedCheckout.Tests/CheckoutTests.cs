@@ -31,7 +31,7 @@ public class CheckoutTests
     [Fact]
     public async Task PaymentInfoOpensACheckoutSessionForTheCartTotal()
     {
-        await _host.ResetAsync(s => { s.showDebugInfo = true; s.MerchantName = "Chez Anna"; });
+        await _host.ResetAsync(s => { s.showDebugInfo = true; s.MerchantName = "Chez Anna & Co"; });
         var page = await _host.Text("/Checkout/PaymentInfo");
         var session = HostFixture.Session(page);
 
@@ -42,7 +42,7 @@ public class CheckoutTests
         Assert.Equal(session, await CustomerAttributeAsync(MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SESSIONID));
         Assert.NotEmpty(await CustomerAttributeAsync(MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SUCCESSINDICATOR));
         Assert.Contains("Order", await (await _host.Gateway.GetAsync($"/checkout/pay/{session}")).Content.ReadAsStringAsync());
-        Assert.Contains("&interaction.merchant.name=Chez Anna&", File.ReadAllText(_host.LogPath));
+        Assert.Contains("&interaction.merchant.name=Chez+Anna+%26+Co&", File.ReadAllText(_host.LogPath));
     }
 
     [Fact]
@@ -88,6 +88,18 @@ public class CheckoutTests
         Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
         Assert.Equal($"/plugins/mastercardhostedcheckoutpayment/redirecthandler/{order.Id}?lang=en", response.Headers.Location.OriginalString);
 
+        //another customer's order is not opened, and that customer's session is left as it was
+        var orders = _host.Service<IRepository<Order>>();
+        var other = new Customer { Email = "other@example.com" };
+        await _host.Service<IRepository<Customer>>().InsertAsync(other);
+        var owner = order.CustomerId;
+        order.CustomerId = other.Id;
+        await orders.UpdateAsync(order);
+        Assert.Contains($"<p class=\"warning\">The order {order.Id} was not found</p>", await _host.Text(response.Headers.Location.OriginalString));
+        Assert.Null(await _host.Service<IGenericAttributeService>().GetAttributeAsync<string>(other, MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SESSIONID));
+        order.CustomerId = owner;
+        await orders.UpdateAsync(order);
+
         var page = await _host.Text(response.Headers.Location.OriginalString);
         Assert.Contains("1376.10 USD", page);
         Assert.Contains("mastercardHostedCheckoutOpen();", page);
@@ -96,7 +108,7 @@ public class CheckoutTests
         Assert.Equal($"/checkout/completed/{order.Id}", completed.Headers.Location.OriginalString);
         Assert.Equal(PaymentStatus.Paid, _host.LastOrder().PaymentStatus);
 
-        Assert.Contains("<p class=\"warning\">The order was not found</p>", await _host.Text("/plugins/mastercardhostedcheckoutpayment/redirecthandler/9999"));
+        Assert.Contains("<p class=\"warning\">The order 9999 was not found</p>", await _host.Text("/plugins/mastercardhostedcheckoutpayment/redirecthandler/9999"));
     }
 
     [Fact]
@@ -173,11 +185,11 @@ public class CheckoutTests
     }
 
     [Fact]
-    public async Task PaymentCancelledGoesToCheckoutCompletedAfterPaymentElseToTheCart()
+    public async Task PaymentCancelledGoesBackToTheCart()
     {
         var page = await _host.Text("/Checkout/PaymentInfo");
         var back = await _host.PayAtGateway(HostFixture.Session(page), "cancel");
-        Assert.Equal("/checkout/completed", (await _host.Get(back)).Headers.Location.OriginalString);
+        Assert.Equal("/ShoppingCart/Cart", (await _host.Get(back)).Headers.Location.OriginalString);
 
         await _host.ResetAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
         Assert.Equal("/ShoppingCart/Cart", (await _host.Get(back)).Headers.Location.OriginalString);

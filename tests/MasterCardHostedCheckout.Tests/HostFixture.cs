@@ -20,7 +20,7 @@ namespace MasterCardHostedCheckout.Tests;
 /// <summary>The host with the gateway, started once as README's command starts them, on free ports of this machine</summary>
 public class HostFixture : IAsyncLifetime
 {
-    public const string Password = "test-password";
+    public const string Password = "test+password";
     private WebApplication _gateway;
     public WebApplication Host { get; private set; }
     public string Url { get; private set; }

@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                         sb.AppendLine($"-- Order GUID Not Found: {transactionResponse.OrderId}");
                         await DebugAsync(sb.ToString());
                     }
-                    warnings.Add(await _localizationService.GetResourceAsync(string.Format($"ZENDATRA.MASTERCARD.RESPONSE.2002", transactionResponse.OrderId)));
+                    warnings.Add(string.Format(await _localizationService.GetResourceAsync($"ZENDATRA.MASTERCARD.RESPONSE.2002"), transactionResponse.OrderId));
                     return (warnings, 0);
                 }
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : OrderId {order.Id}");

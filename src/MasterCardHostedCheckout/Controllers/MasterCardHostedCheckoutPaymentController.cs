@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             }
             if (_MasterCardHostedCheckoutSettings.CreateOrderMode == CreateOrderMode.AfterPayment)
             {
-                return RedirectToRoute(PluginLog.CheckoutCompletedRoute);
+                return RedirectToAction("Cart", "ShoppingCart", new { area = "" });
             }
             return RedirectToAction("Cart", "ShoppingCart", new { area = "" });
         }
@@ -284,10 +284,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 await DebugAsync(messageRequest);
             }
             var order = await _orderService.GetOrderByIdAsync(orderId);
-            if (order == null)
+            if (order == null || order.CustomerId != (await _workContext.GetCurrentCustomerAsync()).Id)
             {
                 var errorModel = new ErrorMessageModel();
-                errorModel.Warnings.Add(await _localizationService.GetResourceAsync(string.Format("ZENDATRA.MASTERCARD.RESPONSE.2001", orderId)));
+                errorModel.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.MASTERCARD.RESPONSE.2001"), orderId));
                 return View(GetView("ErrorMessage"), errorModel);
             }
 

@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
             var data = new StringBuilder();
             var auth = "merchant." + merchantId;
             data.AppendFormat("{0}={1}", "apiUsername", auth);
-            data.AppendFormat("&{0}={1}", "apiPassword", masterCardRequest.Password);
+            data.AppendFormat("&{0}={1}", "apiPassword", WebUtility.UrlEncode(masterCardRequest.Password));
             data.AppendFormat("&{0}={1}", "merchant", merchantId);
 
             foreach (string key in masterCardRequest.RequestValueCollection)
@@ -164,17 +164,12 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
                 var temp = masterCardRequest.RequestValueCollection[key];
                 if (!string.IsNullOrWhiteSpace(temp))
                 {
-                    if (temp.Contains("&"))
-                    {
-                        temp = temp.Replace("&", "");
-                    }
-
                     if (temp.Contains("\n"))
                     {
                         temp = temp.Replace("\n", "");
                     }
 
-                    data.Append("&" + key + "=" + temp);
+                    data.Append("&" + key + "=" + WebUtility.UrlEncode(temp));
                 }
 
             }
@@ -186,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
 
             if (saveToLog)
             {
-                var dataToLog = dataToSend.Replace("&apiPassword=" + masterCardRequest.Password, "&apiPassword=*****");
+                var dataToLog = dataToSend.Replace("&apiPassword=" + WebUtility.UrlEncode(masterCardRequest.Password), "&apiPassword=*****");
                 var logMessage = new StringBuilder();
                 logMessage.AppendLine(MasterCardHostedCheckoutDefaults.PluginName + " Ajax Request");
                 logMessage.AppendLine(string.Format("Ajax Request Sent: {0}", dataToLog));
@@ -256,8 +251,8 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
                 //break the key value pairs into name value pairs and store them in a name value collection
                 foreach (string temp in tokens)
                 {
-                    string[] nameValuePair = temp.Split('=');
-                    nvcResponse.Add(nameValuePair[0], nameValuePair[1]);
+                    string[] nameValuePair = temp.Split('=', 2);
+                    nvcResponse.Add(nameValuePair[0], nameValuePair.Length > 1 ? WebUtility.UrlDecode(nameValuePair[1]) : "");
                 }
 
                 result.ResponseValueCollection = nvcResponse;

@@ -285,7 +285,8 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
             await SetRequestInfo(requestArray,refundPaymentRequest.AmountToRefund, order.CustomerCurrencyCode,masterCardHostedCheckoutSettings);
 
             // Set transaction details
-            requestArray.Add("transaction.targetTransactionId", OrderExtensions.GenerateGuid()); // Must be unique for every transaction
+            requestArray.Add("transaction.id", OrderExtensions.GenerateGuid()); // Must be unique for every transaction
+            requestArray.Add("transaction.targetTransactionId", order.CaptureTransactionId);
 
             MasterCardRequest request = new MasterCardRequest
             {
