@@ -155,8 +155,9 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
 
             var data = new StringBuilder();
             var auth = "merchant." + merchantId;
+            var password = WebUtility.UrlEncode(masterCardRequest.Password);
             data.AppendFormat("{0}={1}", "apiUsername", auth);
-            data.AppendFormat("&{0}={1}", "apiPassword", WebUtility.UrlEncode(masterCardRequest.Password));
+            data.AppendFormat("&{0}={1}", "apiPassword", password);
             data.AppendFormat("&{0}={1}", "merchant", merchantId);
 
             foreach (string key in masterCardRequest.RequestValueCollection)
@@ -181,7 +182,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
 
             if (saveToLog)
             {
-                var dataToLog = dataToSend.Replace("&apiPassword=" + WebUtility.UrlEncode(masterCardRequest.Password), "&apiPassword=*****");
+                var dataToLog = dataToSend.Replace("&apiPassword=" + password, "&apiPassword=*****");
                 var logMessage = new StringBuilder();
                 logMessage.AppendLine(MasterCardHostedCheckoutDefaults.PluginName + " Ajax Request");
                 logMessage.AppendLine(string.Format("Ajax Request Sent: {0}", dataToLog));
