@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
             var basePath = $"{PluginLog.Folder}/Locales";
             var languageService = EngineContext.Current.Resolve<ILanguageService>();
 
-            var lstResources = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();
+            var resourceRepository = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();
 
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
                 {
                     resourceNames = resourcesFiles.Keys.ToList();
 
-                    var existingResources = lstResources.Table
+                    var existingResources = resourceRepository.Table
                         .Where(r => resourceNames.Contains(r.ResourceName))
                         .ToList()
                         .ToLookup(r => (resourceName: r.ResourceName.ToLowerInvariant(), languageId: r.LanguageId));
@@ -155,12 +155,12 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 
                     if (resToInsert.Any())
                     {
-                        await lstResources.InsertAsync(resToInsert, true);
+                        await resourceRepository.InsertAsync(resToInsert, true);
                     }
 
                     if (entitiesToUpdate.Any())
                     {
-                        await lstResources.UpdateAsync(entitiesToUpdate, true);
+                        await resourceRepository.UpdateAsync(entitiesToUpdate, true);
                     }
                 }
             }

@@ -23,7 +23,7 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Components;
-using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Domain;
@@ -121,16 +121,16 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
         private async Task SetRequestInfo(NameValueCollection requestArray, decimal amount, string customerCurrencyCode,MasterCardHostedCheckoutSettings masterCardHostedCheckoutSettings)
         {
             
-            var primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
             if (masterCardHostedCheckoutSettings.SupportMultiCurrency)
             {
-                primaryStoreCurrency = await _currencyService.GetCurrencyByCodeAsync(customerCurrencyCode);               
+                currency = await _currencyService.GetCurrencyByCodeAsync(customerCurrencyCode);               
             }
             
-            amount = await primaryStoreCurrency.ConvertAmountToCurrencyAsync(amount);
+            amount = await currency.ConvertAmountToCurrencyAsync(amount);
             requestArray.Add("amount", amount.ToString(@"0.00#", CultureInfo.InvariantCulture));
-            requestArray.Add("currency", primaryStoreCurrency.CurrencyCode.ToUpper());             
+            requestArray.Add("currency", currency.CurrencyCode.ToUpper());             
 
         }
 
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 
             NameValueCollection requestArray = new NameValueCollection
             {
-                {MasterCardHostedCheckoutHelper.Apiparam_Operation, MasterCardHostedCheckoutHelper.Apicmd_Pay},
+                {MasterCardHostedCheckoutHelper.Apiparam_Operation, MasterCardHostedCheckoutHelper.Apicmd_Capture},
                 {MasterCardHostedCheckoutHelper.Apiparam_Reference,  order.OrderGuid.ToString()}
             };
 

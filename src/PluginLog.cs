@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
         //campos de la respuesta RETRIEVE_TRANSACTION
         public static string TotalAmount => "transaction.amount";
 
-        public static string TransactionOrderId => "transaction.id";
+        public static string TransactionId => "transaction.id";
 
         public static string ResultIndicator => "result";
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Models;
-using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Domain;
 
 using Microsoft.AspNetCore.Routing;
@@ -47,7 +47,7 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
     private readonly CurrencySettings _currencySettings;
     private readonly MasterCardHostedCheckoutSettings _masterCardHostedCheckoutSettings;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _zendaTraLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public MasterCardHostedCheckoutPaymentViewComponent(
         ICustomerService customerService,
@@ -75,14 +75,14 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
         _currencySettings = currencySettings;
         _masterCardHostedCheckoutSettings = masterCardHostedCheckoutSettings.DecryptCredentialsAsync().Result;
         this._showDebugInfo = this._masterCardHostedCheckoutSettings.showDebugInfo;
-        this._zendaTraLogger = new(this._showDebugInfo);
+        this._zendatraLogger = new(this._showDebugInfo);
     }
 
     private async Task PrintViewComponentLogMessage(string message)
     {
-        if (_showDebugInfo && _zendaTraLogger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
-            await _zendaTraLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
     }
 

@@ -12,7 +12,7 @@ using Nop.Services.Payments;
 using System.Text;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Domain;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
-using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions;
 using Nop.Services.Catalog;
 using System.Collections.Specialized;
 
@@ -90,10 +90,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             };
             var request = new MasterCardRequest()
             {
-                ApiEndpoint = _MasterCardHostedCheckoutSettings.ApiEndpoint,
-                MerchantId = _MasterCardHostedCheckoutSettings.MerchantId,
-                Password = _MasterCardHostedCheckoutSettings.Password,
-                UseSandbox = _MasterCardHostedCheckoutSettings.UseSandbox,
+                ApiEndpoint = _masterCardHostedCheckoutSettings.ApiEndpoint,
+                MerchantId = _masterCardHostedCheckoutSettings.MerchantId,
+                Password = _masterCardHostedCheckoutSettings.Password,
+                UseSandbox = _masterCardHostedCheckoutSettings.UseSandbox,
                 RequestValueCollection = nvc
             };
             try
@@ -116,10 +116,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 };
                 request = new MasterCardRequest()
                 {
-                    ApiEndpoint = _MasterCardHostedCheckoutSettings.ApiEndpoint,
-                    MerchantId = _MasterCardHostedCheckoutSettings.MerchantId,
-                    Password = _MasterCardHostedCheckoutSettings.Password,
-                    UseSandbox = _MasterCardHostedCheckoutSettings.UseSandbox,
+                    ApiEndpoint = _masterCardHostedCheckoutSettings.ApiEndpoint,
+                    MerchantId = _masterCardHostedCheckoutSettings.MerchantId,
+                    Password = _masterCardHostedCheckoutSettings.Password,
+                    UseSandbox = _masterCardHostedCheckoutSettings.UseSandbox,
                     RequestValueCollection = nvc
                 };
                 var transactionResponse = await MasterCardHostedCheckoutHelper.ExecuteMethodAsync(request, _showDebugInfo);
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                     return (warnings, 0);
                 }
                 Order order = null;
-                if (_MasterCardHostedCheckoutSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
+                if (_masterCardHostedCheckoutSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
                 {
                     order = await _orderService.GetOrderByGuidAsync(guid);
                 }
@@ -203,7 +203,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : Compare Order Total....");
                 var orderTotal = order.OrderTotal;
                 var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-                if (_MasterCardHostedCheckoutSettings.SupportMultiCurrency)
+                if (_masterCardHostedCheckoutSettings.SupportMultiCurrency)
                 {
                     currency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
                 }
@@ -230,12 +230,12 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 }
                 //Get and record the transaction id
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : Recording Order Note....");
-                var transactionId = transactionResponse.ResponseValueCollection[PluginLog.TransactionOrderId] ?? "";
+                var transactionId = transactionResponse.ResponseValueCollection[PluginLog.TransactionId] ?? "";
 
                 _ = transactionResponse.ResponseValueCollection[PluginLog.ResultIndicator];
                 StringBuilder message = new StringBuilder();
                 message.AppendLine($"MasterCardHosted Payment");
-                message.AppendLine($"-- MerchantId : {_MasterCardHostedCheckoutSettings.MerchantId}");
+                message.AppendLine($"-- MerchantId : {_masterCardHostedCheckoutSettings.MerchantId}");
                 message.AppendLine($"-- SessionId : {sessionId}");
                 message.AppendLine($"-- Check Result : {checkoutResult}");
                 message.AppendLine($"-- TransactionId : {transactionId}");
@@ -266,7 +266,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                     else
                     {
                         //MasterCardHosted (Auth or sale)
-                        if (_MasterCardHostedCheckoutSettings.TransactMode == Domain.TransactMode.Authorize)
+                        if (_masterCardHostedCheckoutSettings.TransactMode == Domain.TransactMode.Authorize)
                         {
                             order.AuthorizationTransactionId = transactionId;
                         }
@@ -278,7 +278,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 }
                 await _orderService.UpdateOrderAsync(order);
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : Order Updated, Transaction Id : {transactionId}");
-                if (_MasterCardHostedCheckoutSettings.TransactMode == Domain.TransactMode.Authorize)
+                if (_masterCardHostedCheckoutSettings.TransactMode == Domain.TransactMode.Authorize)
                 {
                     await _orderProcessingService.MarkAsAuthorizedAsync(order);
                 }

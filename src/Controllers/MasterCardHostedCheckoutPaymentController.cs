@@ -24,7 +24,7 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Shipping;
 using Nop.Web.Framework.Controllers;
-using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions;
+using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers;
 using Nop.Services.Catalog;
 using MelveVo.Plugin.Payments.MasterCardHostedCheckout.Models;
@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
         private readonly IWebHelper _webHelper;
         private readonly ILogger _logger;
         private readonly CurrencySettings _currencySettings;
-        private readonly MasterCardHostedCheckoutSettings _MasterCardHostedCheckoutSettings;
+        private readonly MasterCardHostedCheckoutSettings _masterCardHostedCheckoutSettings;
         private bool _showDebugInfo;
         private readonly ZENDATRALogger _zendatraLogger;
 
@@ -104,8 +104,8 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             _webHelper = webHelper;
             _logger = logger;
             _currencySettings = currencySettings;
-            _MasterCardHostedCheckoutSettings = masterCardHostedCheckoutSettings.DecryptCredentialsAsync().Result;
-            _showDebugInfo = _MasterCardHostedCheckoutSettings.showDebugInfo;
+            _masterCardHostedCheckoutSettings = masterCardHostedCheckoutSettings.DecryptCredentialsAsync().Result;
+            _showDebugInfo = _masterCardHostedCheckoutSettings.showDebugInfo;
             _zendatraLogger = new(_showDebugInfo);
         }
         #endregion
@@ -244,7 +244,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 var messageRequest = await Request.DebugHTTPRequestAsync("CancelCallbackHandler");
                 await DebugAsync(messageRequest);
             }
-            if (_MasterCardHostedCheckoutSettings.CreateOrderMode == CreateOrderMode.AfterPayment)
+            if (_masterCardHostedCheckoutSettings.CreateOrderMode == CreateOrderMode.AfterPayment)
             {
                 return RedirectToAction("Cart", "ShoppingCart", new { area = "" });
             }
@@ -372,7 +372,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 throw new NopException("Plugins.ZENDATRA.MASTERCARDHOSTEDCHECKOUT.UnableToDetermineOrderTotal");
 
             Currency currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-            if (_MasterCardHostedCheckoutSettings.SupportMultiCurrency)
+            if (_masterCardHostedCheckoutSettings.SupportMultiCurrency)
             {
                 currency = await _workContext.GetWorkingCurrencyAsync();
             }
@@ -390,7 +390,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
             var shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
 
-            var request = await MasterCardHostedCheckoutHelper.CreateMasterCardRequestAsync(_MasterCardHostedCheckoutSettings,
+            var request = await MasterCardHostedCheckoutHelper.CreateMasterCardRequestAsync(_masterCardHostedCheckoutSettings,
                 billingAddress,
                 shippingAddress,
                 store,
@@ -406,10 +406,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             
             var model = new PaymentInfoModel()
             {
-                ApiEndpoint = _MasterCardHostedCheckoutSettings.ApiEndpoint,
-                MerchantId = _MasterCardHostedCheckoutSettings.MerchantId,
-                UseSandbox = _MasterCardHostedCheckoutSettings.UseSandbox,
-                PaymentMode = _MasterCardHostedCheckoutSettings.PaymentMode,
+                ApiEndpoint = _masterCardHostedCheckoutSettings.ApiEndpoint,
+                MerchantId = _masterCardHostedCheckoutSettings.MerchantId,
+                UseSandbox = _masterCardHostedCheckoutSettings.UseSandbox,
+                PaymentMode = _masterCardHostedCheckoutSettings.PaymentMode,
                 CurrencyCode = currency.CurrencyCode,
                 OrderTotal = cartTotal.shoppingCartTotal.Value,
             };

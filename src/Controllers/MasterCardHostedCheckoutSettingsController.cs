@@ -106,7 +106,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
         }
         #endregion
 
-        private async Task RegisterAndGetInfoAcync()
+        private async Task RegisterAndGetInfoAsync()
         {
             var message = await testData.GetMessageAboutLicenceAsync();
             if (!string.IsNullOrEmpty(message))
@@ -189,7 +189,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(mastercardSettings, setting => setting.AdditionalFeePercentage, storeScope);
             }
 
-            await RegisterAndGetInfoAcync();
+            await RegisterAndGetInfoAsync();
 
             return View(GetViewPath("Configure"), model);
         }

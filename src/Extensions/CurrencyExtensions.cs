@@ -7,9 +7,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions
+namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions
 {
-    public static class CurrecyExtensions
+    public static class CurrencyExtensions
     {
         /// <summary>
         /// Convert amount from the primary store currency to the passed currency.

@@ -3,30 +3,30 @@ using Nop.Services.Logging;
 using Nop.Services.Security;
 using System.Threading.Tasks;
 
-namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions
+namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions
 {
-    public static class EncryptExtentions
+    public static class EncryptExtensions
     {
         /// <summary>
         /// Decrypt plugin settings
         /// </summary>
         public static async Task<MasterCardHostedCheckoutSettings> DecryptCredentialsAsync(this MasterCardHostedCheckoutSettings pluginSettings)
         {
-            var decryptedSettins = pluginSettings.Clone();
+            var decryptedSettings = pluginSettings.Clone();
 
             //get encryption service
             var encryptionService = EngineContext.Current.Resolve<IEncryptionService>();
 
             try
             {
-                decryptedSettins.Password = encryptionService.DecryptText(pluginSettings.Password ?? "", "");
+                decryptedSettings.Password = encryptionService.DecryptText(pluginSettings.Password ?? "", "");
             }
             catch (System.Exception ex)
             {
                 await EngineContext.Current.Resolve<ILogger>().ErrorAsync("Error DecryptCredentialsAsync", ex);
             }
 
-            return decryptedSettins;
+            return decryptedSettings;
 
         }
     }

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Http;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions
+namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions
 {
     public static class HTTPExtensions
     {

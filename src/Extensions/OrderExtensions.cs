@@ -1,6 +1,6 @@
 using System;
 
-namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extentions
+namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions
 {
     public static class OrderExtensions
     {

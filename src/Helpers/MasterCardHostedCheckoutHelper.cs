@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
         /// </summary>
         public static string Apiparam_Operation => "apiOperation";
         public static string Apiparam_Reference => "order.id";
-        public static string Apicmd_Pay => "CAPTURE";
+        public static string Apicmd_Capture => "CAPTURE";
         public static string Apicmd_Refund => "REFUND";
         public static string Apicmd_Void => "VOID";
 
