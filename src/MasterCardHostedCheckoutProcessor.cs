@@ -164,11 +164,8 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 
             var order = postProcessPaymentRequest.Order;
             var urlHelper = GetUrlHelper();            
-            var action = MasterCardHostedCheckoutDefaults.RedirectHandlerRoute;
-            var id = order.Id;
             var languageCode = (await _workContext.GetWorkingLanguageAsync()).UniqueSeoCode;
-            string url;
-            url = urlHelper.RouteUrl(action, new { orderId = id, lang = languageCode });
+            var url = urlHelper.RouteUrl(MasterCardHostedCheckoutDefaults.RedirectHandlerRoute, new { orderId = order.Id, lang = languageCode });
             _httpContextAccessor.HttpContext.Response.Redirect(url);
         }
 

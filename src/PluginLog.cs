@@ -25,8 +25,6 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout
 
         public static string TransactionId => "transaction.id";
 
-        public static string ResultIndicator => "result";
-
         public static string WalletProvider => "order.walletProvider";
     }
 }

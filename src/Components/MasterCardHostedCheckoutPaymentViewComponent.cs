@@ -88,7 +88,7 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
 
     protected string GetViewName(string viewname)
     {
-        return $"~/Plugins/{MasterCardHostedCheckoutDefaults.SystemName}/Views/MasterCardHostedCheckout/{viewname}.cshtml";
+        return $"{MasterCardHostedCheckoutDefaults.ViewsPath}MasterCardHostedCheckout/{viewname}.cshtml";
     }
 
     /// <summary>
@@ -144,14 +144,12 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
             shoppingCartTax = await cartCurrency.ConvertAmountToCurrencyAsync(shoppingCartTax);
         }
 
-        var settingsForRequest = _masterCardHostedCheckoutSettings;
-
         //addresses
         Address? billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         Address? shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
 
-        var merchantRequest = await MasterCardHostedCheckoutHelper.CreateMasterCardRequestAsync(
-            masterCardHostedCheckoutSettings: settingsForRequest,
+        var masterCardRequest = await MasterCardHostedCheckoutHelper.CreateMasterCardRequestAsync(
+            masterCardHostedCheckoutSettings: _masterCardHostedCheckoutSettings,
             billingAddress: billingAddress,
             shippingAddress: shippingAddress,
             store: currentStore,
@@ -162,12 +160,6 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
             guid: Guid.NewGuid().ToString(),
             cancelUrl: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CancelCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()),
             returnUrl: Url.RouteUrl(MasterCardHostedCheckoutDefaults.CompletedCallbackHandlerRoute, new { storeLocation = language.UniqueSeoCode }, _webHelper.GetCurrentRequestProtocol()));
-        
-        //clean old settings
-        settingsForRequest = null;
-        billingAddress = null;
-
-        var masterCardRequest = merchantRequest;
 
         if (_showDebugInfo)
         {
@@ -198,8 +190,6 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
             {
                 var result = await MasterCardHostedCheckoutHelper.ExecuteMethodAsync(masterCardRequest, _showDebugInfo);
 
-                var masterCardResponse = result;
-
                 paymentInfoModel.ApiEndpoint = this._masterCardHostedCheckoutSettings.ApiEndpoint;
                 paymentInfoModel.MerchantId = this._masterCardHostedCheckoutSettings.MerchantId;
                 paymentInfoModel.UseSandbox = this._masterCardHostedCheckoutSettings.UseSandbox;
@@ -218,8 +208,6 @@ public class MasterCardHostedCheckoutPaymentViewComponent : NopViewComponent
                     await _genericAttributeService.SaveAttributeAsync(customer, MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SESSIONID, result.SessionId);
                     await _genericAttributeService.SaveAttributeAsync(customer, MasterCardHostedCheckoutDefaults.MASTERCARDHOSTEDCHECKOUT_SUCCESSINDICATOR, result.SuccessIndicator);
                 }
-
-                masterCardResponse = null;
             }
         }
         catch (Exception exc)

@@ -140,7 +140,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                         sb.AppendLine($"-- Order Id not a Guid: {response.OrderId}");
                         await DebugAsync(sb.ToString());
                     }
-                    warnings.Add(string.Format(await _localizationService.GetResourceAsync($"ZENDATRA.MASTERCARD.RESPONSE.2003"), response.OrderId));
+                    warnings.Add(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.MASTERCARD.RESPONSE.2003"), response.OrderId));
                     return (warnings, 0);
                 }
                 var totalStr = transactionResponse.ResponseValueCollection[PluginLog.TotalAmount];
@@ -148,7 +148,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                     totalStr = "";
                 if (!decimal.TryParse(totalStr, NumberStyles.Number, new CultureInfo("en-US").NumberFormat, out decimal total))
                 {
-                    warnings.Add(await _localizationService.GetResourceAsync($"ZENDATRA.MASTERCARD.RESPONSE.2004"));
+                    warnings.Add(await _localizationService.GetResourceAsync("ZENDATRA.MASTERCARD.RESPONSE.2004"));
                     return (warnings, 0);
                 }
                 Order order = null;
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                         sb.AppendLine($"-- Order GUID Not Found: {transactionResponse.OrderId}");
                         await DebugAsync(sb.ToString());
                     }
-                    warnings.Add(string.Format(await _localizationService.GetResourceAsync($"ZENDATRA.MASTERCARD.RESPONSE.2002"), transactionResponse.OrderId));
+                    warnings.Add(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.MASTERCARD.RESPONSE.2002"), transactionResponse.OrderId));
                     return (warnings, 0);
                 }
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : OrderId {order.Id}");
@@ -216,7 +216,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
 
                 if (Math.Round(orderTotal, 2) != total)
                 {
-                    warnings.Add(string.Format(await _localizationService.GetResourceAsync($"ZENDATRA.MASTERCARD.RESPONSE.3007"), orderTotal, totalStr));
+                    warnings.Add(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.MASTERCARD.RESPONSE.3007"), orderTotal, totalStr));
                     if (_showDebugInfo)
                     {
                         sb.AppendLine();
@@ -232,9 +232,8 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 await DebugAsync($"Step ({nameof(ProcessResponseAsync)}) : Recording Order Note....");
                 var transactionId = transactionResponse.ResponseValueCollection[PluginLog.TransactionId] ?? "";
 
-                _ = transactionResponse.ResponseValueCollection[PluginLog.ResultIndicator];
                 StringBuilder message = new StringBuilder();
-                message.AppendLine($"MasterCardHosted Payment");
+                message.AppendLine("MasterCardHosted Payment");
                 message.AppendLine($"-- MerchantId : {_masterCardHostedCheckoutSettings.MerchantId}");
                 message.AppendLine($"-- SessionId : {sessionId}");
                 message.AppendLine($"-- Check Result : {checkoutResult}");
@@ -286,8 +285,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
                 {
                     await _orderProcessingService.MarkOrderAsPaidAsync(order);
                 }
-                int orderId = order.Id;
-                return (warnings, orderId);
+                return (warnings, order.Id);
             }
             catch (Exception exc)
             {

@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
         }
         private string GetView(string name)
         {
-            return "~/Plugins/Payments.MasterCardHostedCheckout/Views/" + name + ".cshtml";
+            return MasterCardHostedCheckoutDefaults.ViewsPath + name + ".cshtml";
         }
         /// <summary>
         /// Place order
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
         {
             //load settings
             var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) as MasterCardHostedCheckoutProcessor;
-            if (paymentMethod == null || !_paymentPluginManager.IsPluginActive((IPaymentMethod)paymentMethod))
+            if (paymentMethod == null || !_paymentPluginManager.IsPluginActive(paymentMethod))
             {
                 throw new NopException($"{PluginLog.Error} - WebhookEventsHandler");
             }
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
         {
             //load settings
             var paymentMethod = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName) as MasterCardHostedCheckoutProcessor;
-            if (paymentMethod == null || !_paymentPluginManager.IsPluginActive((IPaymentMethod)paymentMethod))
+            if (paymentMethod == null || !_paymentPluginManager.IsPluginActive(paymentMethod))
             {
                 throw new NopException($"{PluginLog.Error} - CompletedCallbackHandler");
             }
@@ -302,7 +302,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             }
             if (currency == null)
             {
-                throw new NopException($"MasterCardHosted - Currency.");
+                throw new NopException("MasterCardHosted - Currency.");
             }
             orderTotal = await currency.ConvertAmountToCurrencyAsync(orderTotal);
             decimal orderTaxTotal = order.OrderTax;
@@ -378,7 +378,7 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Controllers
             }
             if (currency == null)
             {
-                throw new NopException($"MasterCardHosted - Currency.");
+                throw new NopException("MasterCardHosted - Currency.");
             }
             cartTotal.shoppingCartTotal = await currency.ConvertAmountToCurrencyAsync(cartTotal.shoppingCartTotal.Value);
             decimal orderTaxTotal = (await _orderTotalCalculationService.GetTaxTotalAsync(cart)).taxTotal;

@@ -11,9 +11,9 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Extensions
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.AppendLine($"{action}");
+            sb.AppendLine(action);
 
-            sb.AppendLine($"Query");
+            sb.AppendLine("Query");
             foreach (var item in request.Query)
             {
                 sb.AppendLine($"{item.Key} - {item.Value}");

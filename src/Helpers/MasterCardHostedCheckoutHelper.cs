@@ -278,7 +278,6 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
                 }
 
                 #endregion
-                responseFromServer = null;
             }
             catch (WebException webEx)
             {
@@ -331,7 +330,6 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
                 }
 
                 #endregion
-                responseFromServer = null;
             }
             catch (Exception ex)
             {

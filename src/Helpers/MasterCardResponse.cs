@@ -41,10 +41,10 @@ namespace MelveVo.Plugin.Payments.MasterCardHostedCheckout.Helpers
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.AppendLine($"{"RequestUrl" + ": "}{this.UrlEndpoint}{separator}");
+            sb.AppendLine($"RequestUrl: {UrlEndpoint}{separator}");
 
             if (!string.IsNullOrWhiteSpace(ErrorDescription))
-                sb.AppendLine($"{"ErrorDescription: "}{ErrorDescription}{separator}");
+                sb.AppendLine($"ErrorDescription: {ErrorDescription}{separator}");
 
             if (this.RequestValueCollection != null)
             {
