@@ -13,7 +13,7 @@ using Xunit;
 
 namespace MasterCardHostedCheckout.Tests;
 
-/// <summary>Jobs 1 to 7 and 18: install, uninstall, configuration, trial, debug log, warnings, the method at checkout</summary>
+/// <summary>Install, uninstall, configuration, trial, debug log, warnings, the method at checkout</summary>
 [Collection("host")]
 public class AdminTests
 {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MasterCardHostedCheckout.Tests;
 
-/// <summary>Jobs 8 to 14: the payment info, the order before payment, the one-page handler and the gateway's callbacks</summary>
+/// <summary>The payment info, the order before payment, the one-page handler and the gateway's callbacks</summary>
 [Collection("host")]
 public class CheckoutTests
 {

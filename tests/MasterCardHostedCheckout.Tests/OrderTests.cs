@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MasterCardHostedCheckout.Tests;
 
-/// <summary>Jobs 15 to 17: the admin's capture, refund and void of a paid order through the gateway</summary>
+/// <summary>The admin's capture, refund and void of a paid order through the gateway</summary>
 [Collection("host")]
 public class OrderTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MasterCardHostedCheckout.Tests;
 
-/// <summary>Job 19: the remote post form</summary>
+/// <summary>The remote post form</summary>
 public class RemotePostFormTests
 {
     [Fact]
